@@ -102,8 +102,8 @@ namespace GunSounds
         /// The first name that has a file wins.
         /// </summary>
         static readonly Dictionary<int, List<string>> clipKeys = new Dictionary<int, List<string>>();
-        static readonly Dictionary<int, AudioClip> pos = new Dictionary<int, AudioClip>();
-        static readonly Dictionary<int, float> neg = new Dictionary<int, float>();
+        static readonly Dictionary<int, AudioClip> hits = new Dictionary<int, AudioClip>();
+        static readonly Dictionary<int, float> misses = new Dictionary<int, float>();
         static bool dirty;
         static float lastScan = -100f;
 
@@ -229,8 +229,8 @@ namespace GunSounds
 
             // New names for this fire clip can change which custom sound it maps to, so both
             // cached answers for the clip are dropped and rebuilt on the next play.
-            pos.Remove(info.fireClipId);
-            neg.Remove(info.fireClipId);
+            hits.Remove(info.fireClipId);
+            misses.Remove(info.fireClipId);
             dirty = true;
             if (newEntry && Plugin.LogDiscovery.Value) Plugin.Log.LogInfo("[discovered] weapon '" + primary + "'");
             return info;
@@ -343,14 +343,14 @@ namespace GunSounds
                 }
 
                 AudioClip hit;
-                if (pos.TryGetValue(clipId, out hit)) return hit;
+                if (hits.TryGetValue(clipId, out hit)) return hit;
 
                 float now = Time.realtimeSinceStartup;
                 float notFoundAt;
                 // Clips that found no custom sound are not looked up again for 5 seconds, so a
                 // sound played every frame does not repeat the dictionary walk and the rescan
                 // below on each play.
-                if (neg.TryGetValue(clipId, out notFoundAt) && now - notFoundAt < 5f) return clip;
+                if (misses.TryGetValue(clipId, out notFoundAt) && now - notFoundAt < 5f) return clip;
 
                 hit = LookupByClip(clipId);
                 // A miss may only mean the weapon that owns this clip has not been seen yet, so at
@@ -362,8 +362,8 @@ namespace GunSounds
                     Scan();
                     hit = LookupByClip(clipId);
                 }
-                if (hit != null) { pos[clipId] = hit; return hit; }
-                neg[clipId] = now;
+                if (hit != null) { hits[clipId] = hit; return hit; }
+                misses[clipId] = now;
             }
             catch (Exception e) { Plugin.Log.LogError("Swap error: " + e); }
             return clip;
