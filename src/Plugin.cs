@@ -192,19 +192,19 @@ namespace GunSounds
             // skipped on every later call without being checked again.
             if (w is MeleeWeapon || w.fireClip == null) { infos[id] = null; return null; }
 
-            string wn = "";
-            try { if (w.behaviour != null) wn = Clean(w.behaviour.weaponName); } catch { }
-            string go = Clean(w.gameObject.name);
+            string weaponName = "";
+            try { if (w.behaviour != null) weaponName = Clean(w.behaviour.weaponName); } catch { }
+            string objectName = Clean(w.gameObject.name);
 
             // The behaviour's weaponName is preferred and the GameObject name is kept as a second
             // name, so a sound file may use either. Names that differ only in case are stored
             // once.
-            string primary = wn.Length > 0 ? wn : go;
+            string primary = weaponName.Length > 0 ? weaponName : objectName;
             info = new WInfo();
-            List<string> ns = new List<string>();
-            ns.Add(primary);
-            if (go.Length > 0 && !String.Equals(go, primary, StringComparison.OrdinalIgnoreCase)) ns.Add(go);
-            info.names = ns.ToArray();
+            List<string> names = new List<string>();
+            names.Add(primary);
+            if (objectName.Length > 0 && !String.Equals(objectName, primary, StringComparison.OrdinalIgnoreCase)) names.Add(objectName);
+            info.names = names.ToArray();
             info.fireClipId = w.fireClip.GetInstanceID();
             infos[id] = info;
 
