@@ -240,8 +240,7 @@ namespace GunSounds
         {
             try
             {
-                Weapon[] ws = Resources.FindObjectsOfTypeAll<Weapon>();
-                foreach (Weapon w in ws) GetInfo(w);
+                foreach (Weapon w in Resources.FindObjectsOfTypeAll<Weapon>()) GetInfo(w);
                 WriteList();
             }
             catch (Exception e) { Plugin.Log.LogError("Scan error: " + e); }
